@@ -31,15 +31,15 @@ namespace ZendeRel
     private string m_UserAgent;
     private string m_Referer;
     private string m_Accept;
-    private string m_Proxy;
+    private string m_Proxy = "";
     private int m_Timeout;
     private bool m_KeepAlive;
     private string m_ContentType;
     private bool m_AutomaticDecompress;
     private bool m_AllowAutoRedirect;
-    private NameValueCollection m_Headers;
+    private NameValueCollection m_Headers = new NameValueCollection();
     private bool m_Async;
-    private string m_PostData;
+    private string m_PostData = "";
     private bool m_Debug;
     private string m_UniqueId;
     private string m_LogPath;
