@@ -365,7 +365,8 @@ namespace ZendeRel
         this.m_Req.KeepAlive = this.m_KeepAlive;
         num1 = 110;
         this.m_Req.ContentType = this.m_ContentType;
-        this.m_Req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+        if (this.m_AutomaticDecompress)
+          this.m_Req.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
         num1 = 161;
         num1 = 162;
         this.m_Req.AllowAutoRedirect = this.m_AllowAutoRedirect;

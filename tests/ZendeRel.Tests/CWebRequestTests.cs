@@ -1,8 +1,10 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -151,6 +153,33 @@ namespace ZendeRel.Tests
 
         NewRequest(server.Url + "/page").Start(false);
         Assert.StartsWith("GET /page HTTP/1.1\r\n", server.LastRequest);
+      }
+    }
+
+    private static byte[] GzipWhenAsked(string request)
+    {
+      if (!request.Contains("Accept-Encoding: gzip"))
+        return TestServer.Response("200 OK", "", "plain text");
+      MemoryStream body = new MemoryStream();
+      using (GZipStream gzip = new GZipStream(body, CompressionMode.Compress))
+        gzip.Write(Encoding.UTF8.GetBytes("plain text"));
+      return TestServer.Response("200 OK", "Content-Encoding: gzip\r\n", body.ToArray());
+    }
+
+    [Fact]
+    public void AutomaticDecompressAsksForGzipAndDecodesTheBodyOnlyWhenTrue()
+    {
+      using (TestServer server = new TestServer(GzipWhenAsked))
+      {
+        CWebRequest oReq = NewRequest(server.Url + "/");
+        oReq.AutomaticDecompress = true;
+        oReq.Start(false);
+        Assert.Equal("plain text" + Environment.NewLine, oReq.ResponseText);
+
+        oReq = NewRequest(server.Url + "/");
+        oReq.AutomaticDecompress = false;
+        oReq.Start(false);
+        Assert.DoesNotContain("Accept-Encoding", server.LastRequest);
       }
     }
 
