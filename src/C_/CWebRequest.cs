@@ -535,7 +535,7 @@ namespace ZendeRel
             num1 = 340;
           }
           num1 = 350;
-          if (200 <= (int) response.StatusCode && (int) response.StatusCode < 400)
+          if (200 <= (int) response.StatusCode && (int) response.StatusCode < 400 && response.StatusCode != HttpStatusCode.Found)
           {
             num1 = 360;
             CWebRequest.OnResponseFinishedEventHandler finishedEvent = this.OnResponseFinishedEvent;
@@ -546,9 +546,9 @@ namespace ZendeRel
           else if (response.StatusCode == HttpStatusCode.Found)
           {
             num1 = 380;
-            CWebRequest.OnResponseFinishedEventHandler finishedEvent = this.OnResponseFinishedEvent;
-            if (finishedEvent != null)
-              finishedEvent(this.m_ResponseURL, this.m_dicHeaders, this.m_ResponseText);
+            CWebRequest.OnRedirectEventHandler onRedirectEvent = this.OnRedirectEvent;
+            if (onRedirectEvent != null)
+              onRedirectEvent(this.m_ResponseURL, this.m_dicHeaders, this.GetAbsoluteUrl(response.Headers["Location"]));
             num1 = 390;
           }
           else

@@ -141,6 +141,38 @@ namespace ZendeRel.Tests
       }
     }
 
+    private static byte[] RedirectToTarget(string request)
+    {
+      if (request.StartsWith("GET /target "))
+        return TestServer.Response("200 OK", "", "arrived");
+      return TestServer.Response("302 Found", "Location: /target\r\n", "moved");
+    }
+
+    [Fact]
+    public void RedirectIsFollowedOrRaisedAsOnRedirect()
+    {
+      using (TestServer server = new TestServer(RedirectToTarget))
+      {
+        CWebRequest oReq = NewRequest(server.Url + "/start");
+        oReq.AllowAutoRedirect = true;
+        oReq.Start(false);
+        Assert.Equal(server.Url + "/target", oReq.ResponseURL);
+        Assert.Equal("arrived" + Environment.NewLine, oReq.ResponseText);
+
+        oReq = NewRequest(server.Url + "/start");
+        oReq.AllowAutoRedirect = false;
+        string strRedirect = null;
+        bool bFinished = false;
+        oReq.OnRedirect += (strResponseURL, dicHeaders, strRedirectURL) => strRedirect = strResponseURL + " " + strRedirectURL;
+        oReq.OnResponseFinished += (strResponseURL, dicHeaders, strResponseText) => bFinished = true;
+        oReq.Start(false);
+        Assert.Equal(302, oReq.StatusCode);
+        Assert.Equal(server.Url + "/start " + server.Url + "/target", strRedirect);
+        Assert.False(bFinished);
+        Assert.Equal("moved" + Environment.NewLine, oReq.ResponseText);
+      }
+    }
+
     [Fact]
     public void ProxyReceivesTheRequestOnlyWhenSet()
     {
