@@ -216,7 +216,7 @@ namespace ZendeRel.Tests
     }
 
     [Fact]
-    public void DebugLogHasEachStepWithTimestampAndId()
+    public void DebugLogHasEachStepOfTheRequestAndTheDisposeWithTimestampAndId()
     {
       string strLog = Path.GetTempFileName();
       try
@@ -228,11 +228,14 @@ namespace ZendeRel.Tests
           oReq.LogPath = strLog;
           oReq.UniqueId = "req7";
           oReq.Start(false);
+          oReq.Dispose();
+          Assert.Null(oReq.ResponseHeaders);
         }
         string strText = File.ReadAllText(strLog);
         Assert.Contains("HTTP Request start", strText);
         Assert.Contains("\tStatusCode = 200", strText);
         Assert.Contains("HTTP Response end", strText);
+        Assert.EndsWith("req7: Dispose", File.ReadAllLines(strLog)[^1]);
         Assert.All(File.ReadAllLines(strLog), line => Assert.Matches(@"^(\d{4}-\d\d-\d\d \d\d:\d\d:\d\d    req7: .*)?$", line));
       }
       finally
@@ -276,30 +279,6 @@ namespace ZendeRel.Tests
         oReq.Abort();
         Assert.True(failed.Wait(2000));
         Assert.StartsWith("CWebRequest.ReadCallBack: 120행. ", strError);
-      }
-    }
-
-    [Fact]
-    public void DisposeLetsGoOfTheHeadersAndLogsIt()
-    {
-      string strLog = Path.GetTempFileName();
-      try
-      {
-        using (TestServer server = new TestServer(Ok))
-        {
-          CWebRequest oReq = NewRequest(server.Url + "/");
-          oReq.Debug = true;
-          oReq.LogPath = strLog;
-          oReq.UniqueId = "req9";
-          oReq.Start(false);
-          oReq.Dispose();
-          Assert.Null(oReq.ResponseHeaders);
-        }
-        Assert.EndsWith("req9: Dispose", File.ReadAllLines(strLog)[^1]);
-      }
-      finally
-      {
-        File.Delete(strLog);
       }
     }
 
