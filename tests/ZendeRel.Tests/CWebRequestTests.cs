@@ -231,12 +231,12 @@ namespace ZendeRel.Tests
           oReq.Dispose();
           Assert.Null(oReq.ResponseHeaders);
         }
-        string strText = File.ReadAllText(strLog);
-        Assert.Contains("HTTP Request start", strText);
-        Assert.Contains("\tStatusCode = 200", strText);
-        Assert.Contains("HTTP Response end", strText);
-        Assert.EndsWith("req7: Dispose", File.ReadAllLines(strLog)[^1]);
-        Assert.All(File.ReadAllLines(strLog), line => Assert.Matches(@"^(\d{4}-\d\d-\d\d \d\d:\d\d:\d\d    req7: .*)?$", line));
+        string[] lines = File.ReadAllLines(strLog);
+        Assert.Contains(lines, line => line.EndsWith("req7: HTTP Request start"));
+        Assert.Contains(lines, line => line.EndsWith("req7: \tStatusCode = 200"));
+        Assert.Contains(lines, line => line.EndsWith("req7: HTTP Response end"));
+        Assert.EndsWith("req7: Dispose", lines[^1]);
+        Assert.All(lines, line => Assert.Matches(@"^(\d{4}-\d\d-\d\d \d\d:\d\d:\d\d    req7: .*)?$", line));
       }
       finally
       {
