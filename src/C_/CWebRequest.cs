@@ -142,7 +142,7 @@ namespace ZendeRel
       if (uri.IsAbsoluteUri)
         str = strRelUrl;
       else
-        str = new UriBuilder(new Uri(this.m_strURL).Scheme, new Uri(this.m_strURL).Host, new Uri(this.m_strURL).Port, strRelUrl).Uri.AbsoluteUri;
+        str = new Uri(new Uri(this.m_strURL), strRelUrl).AbsoluteUri;
       return str;
     }
 
@@ -398,11 +398,13 @@ namespace ZendeRel
           num1 = 252;
           this.m_Req.ContentLength = (long) bytes.Length;
           num1 = 253;
-          Stream requestStream = this.m_Req.GetRequestStream();
-          num1 = 254;
-          requestStream.Write(bytes, 0, bytes.Length);
-          num1 = 255;
-          requestStream.Close();
+          using (Stream requestStream = this.m_Req.GetRequestStream())
+          {
+            num1 = 254;
+            requestStream.Write(bytes, 0, bytes.Length);
+            num1 = 255;
+            requestStream.Close();
+          }
           num1 = 256;
         }
         num1 = 257;
@@ -435,6 +437,7 @@ namespace ZendeRel
           else
           {
             num1 = 350;
+            this.m_Req.Abort();
             throw new TimeoutException("http request timed out");
           }
           num1 = 370;
@@ -535,7 +538,7 @@ namespace ZendeRel
             num1 = 340;
           }
           num1 = 350;
-          if (200 <= (int) response.StatusCode && (int) response.StatusCode < 400 && response.StatusCode != HttpStatusCode.Found)
+          if (200 <= (int) response.StatusCode && (int) response.StatusCode < 400 && !(response.StatusCode is HttpStatusCode.MovedPermanently or HttpStatusCode.Found or HttpStatusCode.SeeOther or HttpStatusCode.TemporaryRedirect or HttpStatusCode.PermanentRedirect))
           {
             num1 = 360;
             CWebRequest.OnResponseFinishedEventHandler finishedEvent = this.OnResponseFinishedEvent;
@@ -543,7 +546,7 @@ namespace ZendeRel
               finishedEvent(this.m_ResponseURL, this.m_dicHeaders, this.m_ResponseText);
             num1 = 370;
           }
-          else if (response.StatusCode == HttpStatusCode.Found)
+          else if (300 <= (int) response.StatusCode && (int) response.StatusCode < 400)
           {
             num1 = 380;
             CWebRequest.OnRedirectEventHandler onRedirectEvent = this.OnRedirectEvent;
@@ -577,6 +580,7 @@ namespace ZendeRel
         this.m_ErrorDescription = "CWebRequest.ReadCallBack: " + Conversions.ToString(Information.Erl()) + "행. " + webException.Message + "\r\nStatus = " + Conversions.ToString((int) webException.Status) + "\r\nResponse = " + webException.Response?.ToString() + "\r\nResponseURL = " + webException.Response?.ResponseUri?.AbsoluteUri + "\r\nstrHeaders = " + webException.Response?.Headers?.ToString();
         num1 = 480;
         this.wd("ReadCallBack error: " + Conversions.ToString(this.m_ErrorNumber) + ", " + this.m_ErrorDescription);
+        webException.Response?.Close();
         num1 = 490;
         CWebRequest.OnErrorEventHandler onErrorEvent = this.OnErrorEvent;
         if (onErrorEvent != null)

@@ -107,6 +107,7 @@ namespace ZendeRel.Tests
         Assert.StartsWith("CWebRequest.ReadCallBack: 120행. ", strError);
         Assert.Contains("404", strError);
         Assert.Equal(strError, ex.Message);
+        Assert.True(server.ClientClosed.Wait(2000));
       }
     }
 
@@ -145,6 +146,8 @@ namespace ZendeRel.Tests
     {
       if (request.StartsWith("GET /target "))
         return TestServer.Response("200 OK", "", "arrived");
+      if (request.StartsWith("GET /dir/"))
+        return TestServer.Response("302 Found", "Location: next?a=1\r\n", "moved");
       return TestServer.Response("302 Found", "Location: /target\r\n", "moved");
     }
 
@@ -170,6 +173,11 @@ namespace ZendeRel.Tests
         Assert.Equal(server.Url + "/start " + server.Url + "/target", strRedirect);
         Assert.False(bFinished);
         Assert.Equal("moved" + Environment.NewLine, oReq.ResponseText);
+
+        oReq = NewRequest(server.Url + "/dir/start");
+        oReq.OnRedirect += (strResponseURL, dicHeaders, strRedirectURL) => strRedirect = strRedirectURL;
+        oReq.Start(false);
+        Assert.Equal(server.Url + "/dir/next?a=1", strRedirect);
       }
     }
 

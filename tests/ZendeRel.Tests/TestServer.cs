@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 
 namespace ZendeRel.Tests
@@ -17,6 +18,9 @@ namespace ZendeRel.Tests
 
     // The request line, headers and body of the last request.
     public string LastRequest = "";
+
+    // Set when a client closes its connection after the reply.
+    public readonly ManualResetEventSlim ClientClosed = new ManualResetEventSlim();
 
     public TestServer(Func<string, byte[]> reply)
     {
@@ -79,6 +83,8 @@ namespace ZendeRel.Tests
           this.LastRequest = Encoding.UTF8.GetString(data.ToArray());
           byte[] reply = this.m_Reply(this.LastRequest);
           stream.Write(reply, 0, reply.Length);
+          if (stream.Read(buffer, 0, buffer.Length) == 0)
+            this.ClientClosed.Set();
         }
         catch (Exception)
         {
