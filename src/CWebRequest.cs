@@ -6,7 +6,6 @@ using System.Collections.Specialized;
 using System.IO;
 using System.Net;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -49,7 +48,7 @@ namespace ZendeRel
     private string m_ResponseText;
     private int m_ErrorNumber;
     private string m_ErrorDescription;
-    private static object lockThis = RuntimeHelpers.GetObjectValue(new object());
+    private static object lockThis = new object();
 
     public event CWebRequest.OnErrorEventHandler OnError
     {
@@ -60,7 +59,7 @@ namespace ZendeRel
         do
         {
           comparand = onErrorEventHandler;
-          CWebRequest.OnErrorEventHandler onErrorEventHandler2 = (CWebRequest.OnErrorEventHandler) Delegate.Combine((Delegate) comparand, (Delegate) value);
+          CWebRequest.OnErrorEventHandler onErrorEventHandler2 = (CWebRequest.OnErrorEventHandler) Delegate.Combine(comparand, value);
           onErrorEventHandler = Interlocked.CompareExchange<CWebRequest.OnErrorEventHandler>(ref this.OnErrorEvent, onErrorEventHandler2, comparand);
         }
         while (onErrorEventHandler != comparand);
@@ -72,7 +71,7 @@ namespace ZendeRel
         do
         {
           comparand = onErrorEventHandler;
-          CWebRequest.OnErrorEventHandler onErrorEventHandler2 = (CWebRequest.OnErrorEventHandler) Delegate.Remove((Delegate) comparand, (Delegate) value);
+          CWebRequest.OnErrorEventHandler onErrorEventHandler2 = (CWebRequest.OnErrorEventHandler) Delegate.Remove(comparand, value);
           onErrorEventHandler = Interlocked.CompareExchange<CWebRequest.OnErrorEventHandler>(ref this.OnErrorEvent, onErrorEventHandler2, comparand);
         }
         while (onErrorEventHandler != comparand);
@@ -88,7 +87,7 @@ namespace ZendeRel
         do
         {
           comparand = onResponseFinishedEventHandler;
-          CWebRequest.OnResponseFinishedEventHandler finishedEventHandler2 = (CWebRequest.OnResponseFinishedEventHandler) Delegate.Combine((Delegate) comparand, (Delegate) value);
+          CWebRequest.OnResponseFinishedEventHandler finishedEventHandler2 = (CWebRequest.OnResponseFinishedEventHandler) Delegate.Combine(comparand, value);
           onResponseFinishedEventHandler = Interlocked.CompareExchange<CWebRequest.OnResponseFinishedEventHandler>(ref this.OnResponseFinishedEvent, finishedEventHandler2, comparand);
         }
         while (onResponseFinishedEventHandler != comparand);
@@ -100,7 +99,7 @@ namespace ZendeRel
         do
         {
           comparand = onResponseFinishedEventHandler;
-          CWebRequest.OnResponseFinishedEventHandler finishedEventHandler2 = (CWebRequest.OnResponseFinishedEventHandler) Delegate.Remove((Delegate) comparand, (Delegate) value);
+          CWebRequest.OnResponseFinishedEventHandler finishedEventHandler2 = (CWebRequest.OnResponseFinishedEventHandler) Delegate.Remove(comparand, value);
           onResponseFinishedEventHandler = Interlocked.CompareExchange<CWebRequest.OnResponseFinishedEventHandler>(ref this.OnResponseFinishedEvent, finishedEventHandler2, comparand);
         }
         while (onResponseFinishedEventHandler != comparand);
@@ -116,7 +115,7 @@ namespace ZendeRel
         do
         {
           comparand = onRedirectEventHandler;
-          CWebRequest.OnRedirectEventHandler onRedirectEventHandler2 = (CWebRequest.OnRedirectEventHandler) Delegate.Combine((Delegate) comparand, (Delegate) value);
+          CWebRequest.OnRedirectEventHandler onRedirectEventHandler2 = (CWebRequest.OnRedirectEventHandler) Delegate.Combine(comparand, value);
           onRedirectEventHandler = Interlocked.CompareExchange<CWebRequest.OnRedirectEventHandler>(ref this.OnRedirectEvent, onRedirectEventHandler2, comparand);
         }
         while (onRedirectEventHandler != comparand);
@@ -128,7 +127,7 @@ namespace ZendeRel
         do
         {
           comparand = onRedirectEventHandler;
-          CWebRequest.OnRedirectEventHandler onRedirectEventHandler2 = (CWebRequest.OnRedirectEventHandler) Delegate.Remove((Delegate) comparand, (Delegate) value);
+          CWebRequest.OnRedirectEventHandler onRedirectEventHandler2 = (CWebRequest.OnRedirectEventHandler) Delegate.Remove(comparand, value);
           onRedirectEventHandler = Interlocked.CompareExchange<CWebRequest.OnRedirectEventHandler>(ref this.OnRedirectEvent, onRedirectEventHandler2, comparand);
         }
         while (onRedirectEventHandler != comparand);
@@ -157,7 +156,7 @@ namespace ZendeRel
       this.m_ResponseURL = "";
       this.m_ErrorDescription = "";
       this.m_ErrorNumber = 0;
-      this.m_StatusCode = (HttpStatusCode) 0;
+      this.m_StatusCode = 0;
     }
 
     internal HttpWebRequest Request
@@ -176,7 +175,7 @@ namespace ZendeRel
       }
       set
       {
-        if (Operators.CompareString(value, (string) null, false) == 0)
+        if (Operators.CompareString(value, null, false) == 0)
           value = "";
         this.m_PostData = value;
       }
@@ -358,7 +357,7 @@ namespace ZendeRel
         this.m_Req.Accept = this.m_Accept;
         num1 = 70;
         if (this.m_Proxy.Length > 0)
-          this.m_Req.Proxy = (IWebProxy) new WebProxy(this.m_Proxy);
+          this.m_Req.Proxy = new WebProxy(this.m_Proxy);
         num1 = 80;
         this.m_Req.Timeout = this.m_Timeout;
         num1 = 100;
@@ -388,7 +387,7 @@ namespace ZendeRel
           num1 = 230;
           PropertyInfo property = servicePoint.GetType().GetProperty("HttpBehaviour", BindingFlags.Instance | BindingFlags.NonPublic);
           num1 = 240;
-          property.SetValue((object) servicePoint, (object) (byte) 0, (object[]) null);
+          property.SetValue(servicePoint, (byte) 0, null);
           num1 = 250;
         }
         num1 = 251;
@@ -396,7 +395,7 @@ namespace ZendeRel
         {
           byte[] bytes = Encoding.UTF8.GetBytes(this.m_PostData);
           num1 = 252;
-          this.m_Req.ContentLength = (long) bytes.Length;
+          this.m_Req.ContentLength = bytes.Length;
           num1 = 253;
           using (Stream requestStream = this.m_Req.GetRequestStream())
           {
@@ -411,13 +410,13 @@ namespace ZendeRel
         if (this.m_Async)
         {
           num1 = 260;
-          this.m_Req.BeginGetResponse(new AsyncCallback(CWebRequest.SharedReadCallback), (object) this);
+          this.m_Req.BeginGetResponse(new AsyncCallback(CWebRequest.SharedReadCallback), this);
           num1 = 270;
         }
         else
         {
           num1 = 280;
-          IAsyncResult asyncResult = this.m_Req.BeginGetResponse((AsyncCallback) null, (object) null);
+          IAsyncResult asyncResult = this.m_Req.BeginGetResponse(null, null);
           num1 = 290;
           if (asyncResult.AsyncWaitHandle.WaitOne(this.m_Timeout))
           {
@@ -502,7 +501,7 @@ namespace ZendeRel
           for (int index = 0; index <= response.Headers.Count - 1; ++index)
           {
             num1 = 190;
-            this.m_dicHeaders.Add((object) response.Headers.Keys[index], (object) response.Headers[index]);
+            this.m_dicHeaders.Add(response.Headers.Keys[index], response.Headers[index]);
             num1 = 200;
             this.wd("\t\t" + response.Headers.Keys[index] + " = " + response.Headers[index]);
             num1 = 210;
@@ -570,10 +569,9 @@ namespace ZendeRel
         }
         num1 = 450;
       }
-      catch (WebException ex)
+      catch (WebException webException)
       {
-        ProjectData.SetProjectError((Exception) ex, num1);
-        WebException webException = ex;
+        ProjectData.SetProjectError(webException, num1);
         num1 = 460;
         this.m_ErrorNumber = Information.Err().Number;
         num1 = 470;
@@ -588,10 +586,9 @@ namespace ZendeRel
         num1 = 500;
         ProjectData.ClearProjectError();
       }
-      catch (Exception ex)
+      catch (Exception exception)
       {
-        ProjectData.SetProjectError(ex, num1);
-        Exception exception = ex;
+        ProjectData.SetProjectError(exception, num1);
         num1 = 510;
         this.m_ErrorNumber = Information.Err().Number;
         num1 = 520;
@@ -607,7 +604,7 @@ namespace ZendeRel
       finally
       {
         num1 = 550;
-        httpWebRequest = (HttpWebRequest) null;
+        httpWebRequest = null;
         num1 = 560;
       }
       num1 = 570;
@@ -653,28 +650,28 @@ namespace ZendeRel
 
     public void Dispose()
     {
-      this.m_Req = (HttpWebRequest) null;
+      this.m_Req = null;
       if (this.m_Headers != null)
       {
         this.m_Headers.Clear();
-        this.m_Headers = (NameValueCollection) null;
+        this.m_Headers = null;
       }
       if (this.m_dicHeaders != null)
       {
         this.m_dicHeaders.Clear();
-        this.m_dicHeaders = (Hashtable) null;
+        this.m_dicHeaders = null;
       }
       this.wd("Dispose");
     }
 
     private void wd(string str)
     {
-      if (!this.m_Debug || Operators.CompareString(this.m_LogPath, (string) null, false) <= 0 || Operators.CompareString(this.m_UniqueId, (string) null, false) <= 0)
+      if (!this.m_Debug || Operators.CompareString(this.m_LogPath, null, false) <= 0 || Operators.CompareString(this.m_UniqueId, null, false) <= 0)
         return;
       lock (CWebRequest.lockThis)
       {
         using (StreamWriter streamWriter = System.IO.File.AppendText(this.m_LogPath))
-          streamWriter.WriteLine("{0}    {1}: {2}", (object) DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), (object) this.m_UniqueId, (object) str);
+          streamWriter.WriteLine("{0}    {1}: {2}", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), this.m_UniqueId, str);
       }
     }
 
