@@ -13,9 +13,9 @@ using System.Threading;
 namespace ZendeRel
 {
   [ClassInterface(ClassInterfaceType.None)]
-  [Guid("952d6ab5-cccd-401b-b7ed-eb8bbbdd0b39")]
+  [Guid(CWebRequest.ClassId)]
   [ComSourceInterfaces("ZendeRel.CWebRequest+__CWebRequest")]
-  [ComClass("952d6ab5-cccd-401b-b7ed-eb8bbbdd0b39", "07a87747-acad-46e1-9e66-7289295b627b", "e1a597f9-8950-4ac4-919f-6f15d7a9807d")]
+  [ComClass(CWebRequest.ClassId, CWebRequest.InterfaceId, CWebRequest.EventsId)]
   public class CWebRequest : CWebRequest._CWebRequest
   {
     public const string ClassId = "952d6ab5-cccd-401b-b7ed-eb8bbbdd0b39";
@@ -681,7 +681,7 @@ namespace ZendeRel
 
     public delegate void OnResponseFinishedEventHandler(string strResponseURL, Hashtable dicHeaders, string strResponseText);
 
-    [Guid("07a87747-acad-46e1-9e66-7289295b627b")]
+    [Guid(CWebRequest.InterfaceId)]
     [ComVisible(true)]
     public interface _CWebRequest
     {
@@ -756,7 +756,7 @@ namespace ZendeRel
     }
 
     [InterfaceType(ComInterfaceType.InterfaceIsIDispatch)]
-    [Guid("e1a597f9-8950-4ac4-919f-6f15d7a9807d")]
+    [Guid(CWebRequest.EventsId)]
     [ComVisible(true)]
     public interface __CWebRequest
     {
